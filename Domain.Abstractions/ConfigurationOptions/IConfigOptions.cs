@@ -1,0 +1,7 @@
+namespace Weltetor.Wildcat.Domain.Abstractions.ConfigurationOptions
+{
+    public interface IConfigOptions
+    {
+        bool IsValid();
+    }
+}

@@ -1,0 +1,9 @@
+namespace Weltetor.Wildcat.Domain.Abstractions.Exceptions
+{
+    public class UnauthorizedException : Exception
+    {
+        public UnauthorizedException(string message) : base(message)
+        {
+        }
+    }
+}

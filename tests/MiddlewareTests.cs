@@ -76,8 +76,7 @@ public class MiddlewareTests
     {
         var outletId = Guid.NewGuid();
         var tenantId = Guid.NewGuid();
-        Pipeline pipeline = null;
-        await using var _ = pipeline = new Pipeline(app => app.UseCorrelationId().UseSerilogEnrichmentLogging(), context =>
+        await using var pipeline = new Pipeline(app => app.UseCorrelationId().UseSerilogEnrichmentLogging(), context =>
         {
             context.RequestServices.GetRequiredService<Serilog.ILogger>().Information("inside");
             return Task.CompletedTask;
@@ -99,8 +98,7 @@ public class MiddlewareTests
     [Fact]
     public async Task UseExcludeLogging_MarksEventsForTheKeyAndRefusesAWrongOne()
     {
-        Pipeline pipeline = null;
-        await using var _ = pipeline = new Pipeline(app => app.UseExcludeLogging(), context =>
+        await using var pipeline = new Pipeline(app => app.UseExcludeLogging(), context =>
         {
             context.RequestServices.GetRequiredService<Serilog.ILogger>().Information("inside");
             return Task.CompletedTask;

@@ -66,8 +66,7 @@ public class RuleTests
     [InlineData("/bad", 400, "{\"Message\":\"Bad order\",\"ErrorCode\":null,\"AdditionalData\":null}")]
     public async Task ExceptionHandlerMiddleware_InProductionSendsNoBodyFor5xx(string path, int status, string body)
     {
-        Pipeline pipeline = null;
-        await using var _ = pipeline = new Pipeline(app => app.UseExceptions(), context =>
+        await using var pipeline = new Pipeline(app => app.UseExceptions(), context =>
             throw (context.Request.Path == "/bad" ? new BadRequestException("Bad order") : new InvalidOperationException("boom")));
         pipeline.EnvironmentName = "production";
 

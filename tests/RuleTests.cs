@@ -7,13 +7,13 @@ using Newtonsoft.Json.Linq;
 using Serilog.Events;
 using Weltetor.Wildcat.Domain.Abstractions.Exceptions;
 using Weltetor.Wildcat.Domain.Abstractions.Models.HttpContexts;
-using DomainHttpContext = Weltetor.Wildcat.Domain.Abstractions.Models.HttpContexts.HttpContext;
 using Weltetor.Wildcat.Middlewares.Constants;
 using Weltetor.Wildcat.Middlewares.Extensions;
 using Weltetor.Wildcat.Middlewares.Helpers;
 using Xunit;
 using static Weltetor.Wildcat.Middlewares.Tests.MiddlewareTests;
 using static Weltetor.Wildcat.Middlewares.Tests.Pipeline;
+using DomainHttpContext = Weltetor.Wildcat.Domain.Abstractions.Models.HttpContexts.HttpContext;
 
 namespace Weltetor.Wildcat.Middlewares.Tests;
 

@@ -29,7 +29,7 @@ public class ExposeHeadersMiddleware
         var existing = new List<string>();
         if (context.Response.Headers.ContainsKey("Access-Control-Expose-Headers"))
         {
-            existing = ((string)context.Response.Headers["Access-Control-Expose-Headers"]).Split(',').ToList();
+            existing = ((string)context.Response.Headers["Access-Control-Expose-Headers"]).Split(',', StringSplitOptions.TrimEntries).ToList();
         }
 
         foreach (var header in expose)

@@ -9,6 +9,7 @@ public class UpgradeRequiredMiddleware
 {
     private readonly ILogger _logger;
     private readonly RequestDelegate _next;
+    private const int MaxVersionItems = 1000;
     private static ConcurrentDictionary<string, VersionItem> _versionItems = new ConcurrentDictionary<string, VersionItem>();
 
     public UpgradeRequiredMiddleware(ILogger logger, RequestDelegate next)
@@ -38,25 +39,30 @@ public class UpgradeRequiredMiddleware
         
         var requestClient = (string)context.Request.Headers["client"];
         var requestVersion = (string)context.Request.Headers["client-version"];
-        var versionItem = new VersionItem(requestClient, requestVersion, context.Connection.RemoteIpAddress.ToString());
+        var versionItem = new VersionItem(requestClient, requestVersion, context.Connection.RemoteIpAddress?.ToString());
         if (!versionItem.IsValid)
         {
             return;
         }
 
         var versionKey = versionItem.GetKey();
-        if (!_versionItems.ContainsKey(versionKey))
+        if (!_versionItems.ContainsKey(versionKey) && _versionItems.Count >= MaxVersionItems)
         {
-            _versionItems.TryAdd(versionKey, versionItem);
+            // Too many versions: forget the ones that aren't trusted yet
+            foreach (var untrusted in _versionItems.Where(item => item.Value.NumberOfCalls is not null || item.Value.IpAddressCount is not null))
+            {
+                _versionItems.TryRemove(untrusted);
+            }
         }
-        else
+
+        var item = _versionItems.GetOrAdd(versionKey, versionItem);
+        if (item != versionItem)
         {
-            var item = _versionItems[versionKey];
             item.IncreaseCalls();
-            item.AddAddress(context.Connection.RemoteIpAddress.ToString());
+            item.AddAddress(context.Connection.RemoteIpAddress?.ToString());
         }
         
-        var minimumVersion = _versionItems
+        var minimumVersion = _versionItems.ToArray()
             .OrderByDescending(item => item.Value.Version)
             .ThenByDescending(item => item.Value.EnvironmentVersion)
             .FirstOrDefault(item =>
@@ -123,16 +129,19 @@ public class VersionItem
 
     public void IncreaseCalls()
     {
-        if (NumberOfCalls is null)
+        lock (lockObject)
         {
-            return;
-        }
+            if (NumberOfCalls is null)
+            {
+                return;
+            }
 
-        NumberOfCalls = NumberOfCalls + 1;
+            NumberOfCalls = NumberOfCalls + 1;
 
-        if (NumberOfCalls > 500)
-        {
-            NumberOfCalls = null;
+            if (NumberOfCalls > 500)
+            {
+                NumberOfCalls = null;
+            }
         }
     }
 

@@ -1,4 +1,6 @@
+using System.Collections.Concurrent;
 using System.Net;
+using System.Reflection;
 using CorrelationId;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -121,6 +123,18 @@ public class MiddlewareTests
         var older = await SendVersionAsync(pipeline, "upgrade-job", "1.0.0");
 
         Assert.Equal("1.1.0", older.Response.Headers["UpgradeRequired"]);
+
+        // Concurrent callers with no address (a Unix socket) and many versions: the versions kept stay bounded, the trusted one stays
+        await Task.WhenAll(Enumerable.Range(0, 1001).Select(version => pipeline.SendAsync("/api/orders", configure: context =>
+        {
+            context.Request.Headers["client"] = "many-versions";
+            context.Request.Headers["client-version"] = $"0.0.{version}";
+            context.Connection.RemoteIpAddress = null;
+        })));
+        Assert.Equal("1.1.0", (await SendVersionAsync(pipeline, "upgrade-job", "1.0.1")).Response.Headers["UpgradeRequired"]);
+        var versionItems = (ConcurrentDictionary<string, VersionItem>)typeof(UpgradeRequiredMiddleware)
+            .GetField("_versionItems", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        Assert.InRange(versionItems.Count, 1, 1000);
     }
 
     [Fact]

@@ -18,6 +18,9 @@ using Weltetor.Wildcat.Domain.Abstractions.Services.HttpContexts;
 using Weltetor.Wildcat.Middlewares.Interfaces;
 using DomainHttpContext = Weltetor.Wildcat.Domain.Abstractions.Models.HttpContexts.HttpContext;
 
+// The UpgradeRequired tests share the middleware's static versions, so the tests run one after another
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Weltetor.Wildcat.Middlewares.Tests;
 
 /// <summary>
@@ -56,9 +59,9 @@ public sealed class Pipeline : ILogEventSink, IEnvironmentService, IHttpContextS
     public string OperatingSystem => "TestOS";
     public JsonSerializerSettings DefaultJsonSerializerSettings => new();
 
-    public Task<HttpContext> SendAsync(string pathAndQuery, string method = "GET", string body = null, Action<HttpContext> configure = null)
+    public async Task<HttpContext> SendAsync(string pathAndQuery, string method = "GET", string body = null, Action<HttpContext> configure = null)
     {
-        return _app.GetTestServer().SendAsync(context =>
+        var sent = await _app.GetTestServer().SendAsync(context =>
         {
             var parts = pathAndQuery.Split('?');
             context.Request.Method = method;
@@ -70,6 +73,13 @@ public sealed class Pipeline : ILogEventSink, IEnvironmentService, IHttpContextS
             }
             configure?.Invoke(context);
         });
+
+        // The test server answers once the response starts; its body ends when the whole pipeline has run
+        var responseBody = new MemoryStream();
+        await sent.Response.Body.CopyToAsync(responseBody);
+        responseBody.Position = 0;
+        sent.Response.Body = responseBody;
+        return sent;
     }
 
     public static string Body(HttpContext context) => new StreamReader(context.Response.Body).ReadToEnd();

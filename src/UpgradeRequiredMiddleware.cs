@@ -92,9 +92,9 @@ public class VersionItem
         
         var items = version.Split("-");
 
-        if (Version.TryParse(items[0], out var verion))
+        if (Version.TryParse(items[0], out var parsedVersion))
         {
-            Version = verion;
+            Version = parsedVersion;
         }
 
         if (items.Length == 2)

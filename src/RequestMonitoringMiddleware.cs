@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using Weltetor.Wildcat.Domain.Abstractions.Services.HttpContexts;
+using Weltetor.Wildcat.Middlewares.Constants;
 using Weltetor.Wildcat.Middlewares.Extensions;
 using Weltetor.Wildcat.Middlewares.Interfaces;
 using Microsoft.AspNetCore.Http;
@@ -56,8 +57,8 @@ public class RequestMonitoringMiddleware
             return;
         }
 
-        if (context.Items.ContainsKey("SkipRequestMonitoring") &&
-            context.Items.TryGetValue("SkipRequestMonitoring", out var value) &&
+        if (context.Items.ContainsKey(HttpContextItems.SkipRequestMonitoring) &&
+            context.Items.TryGetValue(HttpContextItems.SkipRequestMonitoring, out var value) &&
             value is true)
         {
             return;

@@ -154,7 +154,7 @@ public class RequestMonitoringMiddleware
         var requestQueryString = string.Empty;
         var responseBody = string.Empty;
         
-        if (level == Serilog.Events.LogEventLevel.Warning || level == Serilog.Events.LogEventLevel.Error || code == 201)
+        if (level == Serilog.Events.LogEventLevel.Warning || level == Serilog.Events.LogEventLevel.Error || code == StatusCodes.Status201Created)
         {
             requestBody = await context.GetRequestBodyAsync(_middlewareExceptionHandler);
             requestQueryString = context.GetRequestQueryString();

@@ -2,6 +2,7 @@ using System;
 using Weltetor.Wildcat.Domain.Abstractions.Exceptions;
 using Weltetor.Wildcat.Domain.Abstractions.Extensions;
 using Weltetor.Wildcat.Middlewares.Interfaces;
+using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 
 namespace Weltetor.Wildcat.Middlewares.Helpers
@@ -71,33 +72,33 @@ namespace Weltetor.Wildcat.Middlewares.Helpers
                 return httpStatusCode.Value;
 
             if (ex is BadRequestException || ex is ValidationException)
-                return 400;
+                return StatusCodes.Status400BadRequest;
 
             if (ex is RequestException requestException)
                 return (int) requestException.ResponseCode;
 
 
             if (ex is LockedException)
-                return 423;
+                return StatusCodes.Status423Locked;
 
             if (ex is UnauthorizedException)
-                return 401;
+                return StatusCodes.Status401Unauthorized;
             
             if (ex is ForbiddenException)
-                return 403;
+                return StatusCodes.Status403Forbidden;
             
             // The generic NotFoundException<> is matched by its open definition, because a closed
             // generic type such as NotFoundException<Order> is not caught by the plain type check.
             if (ex is NotFoundException || 
                 (ex.GetType().IsGenericType && ex.GetType().GetGenericTypeDefinition() == typeof(NotFoundException<>)))
-                return 404;
+                return StatusCodes.Status404NotFound;
             
             // 499 marks a request the client cancelled; it is checked late so that typed
             // exceptions keep their own codes.
             if (ex.IsCancel())
-                return 499;
+                return StatusCodes.Status499ClientClosedRequest;
 
-            return 500;
+            return StatusCodes.Status500InternalServerError;
         }
 
         /// <summary>

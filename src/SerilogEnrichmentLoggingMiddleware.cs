@@ -52,9 +52,9 @@ public class SerilogEnrichmentLoggingMiddleware
             {
                 try
                 {
-                    var testEnvHeaderProperties = await serilogEnrichment.GetPushPropertiesAsync(context.RequestAborted);
+                    var pushProperties = await serilogEnrichment.GetPushPropertiesAsync(context.RequestAborted);
                     
-                    foreach (var (key, value) in testEnvHeaderProperties)
+                    foreach (var (key, value) in pushProperties)
                     {
                         disposables.Add(LogContext.PushProperty(key, value));
                     }
